@@ -189,7 +189,7 @@ namespace DaldaLia
                     else if (LICENCE_PRODUCT_KEY == validator.QueryIntKeyData(LICENCE_DATA_PRODUCT))
                     {
                         var client = new LicensingClient(ACTIVATION_SERVER, template, customerLicence.RegistrationKey, validator.QueryValidationData(),
-                            LICENCE_PRODUCT_KEY, GeoDalnoRia.SOFTWARE_CURRENT_VERSION.ToString());
+                            LICENCE_PRODUCT_KEY, SeldaVioCAM.SOFTWARE_CURRENT_VERSION.ToString());
 
                         client.AcquireLicense();
                         log.Info("Acquired Licence");

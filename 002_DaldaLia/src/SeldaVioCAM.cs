@@ -20,7 +20,7 @@ using WPF = System.Windows.Media.Imaging;
 
 namespace DaldaLia
 {
-    public class GeoDalnoRia
+    public class SeldaVioCAM
     {
         public const string POST_CAPTURE_DEFAULT = "explorer.exe";
 
@@ -33,7 +33,7 @@ namespace DaldaLia
         private const string SOFTWARE_LATEST_VERSION_URL = "http://activate.vendor.example/version.xml";
         private const string XML_ATTRIBUTE_APPLICATION_NAME = "geotabcam";
 
-        protected static readonly ILog log = LogManager.GetLogger(typeof(GeoDalnoRia));
+        protected static readonly ILog log = LogManager.GetLogger(typeof(SeldaVioCAM));
 
         private static readonly string CAPTURE_IMAGE_FILE_NAME = Path.GetTempPath()+"capture.jpg"; // temporary (raw) image
         private static readonly byte[] EXIF_GPS_VERSION_ID = {2, 2, 0, 0}; // decimal equivalents of {0x02, 0x02, 0x00, 0x00}
