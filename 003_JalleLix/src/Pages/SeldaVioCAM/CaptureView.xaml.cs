@@ -28,8 +28,8 @@ namespace JalleLix.Pages.SeldaVioCAM
         }
 
         /// <summary>
-        /// Session reports every property change. Only CurrentImageStatus becoming Created starts a
-        /// capture.
+        /// Session reports every property change. Only CurrentImageStatus becoming New starts a
+        /// capture; the rendered bitmap then sets Created, which the view model saves.
         /// </summary>
         private void Session_PropertyChanged(object sender, PropertyChangedEventArgs e)
         {
@@ -37,7 +37,7 @@ namespace JalleLix.Pages.SeldaVioCAM
             if (e.PropertyName == nameof(Session.CurrentImageStatus))
             {
                 log.Debug($"{Helper.GetCurrentMethod()} start {Session.Instance.CurrentImageStatus}");
-                if (Session.Instance.CurrentImageStatus == Session.ImageStatus.Created)
+                if (Session.Instance.CurrentImageStatus == Session.ImageStatus.New)
                 {
                     CreateBitmapImage();
                 }

@@ -220,12 +220,12 @@ namespace JalleLix.Pages.SeldaVioCAM
                 {
                     // An available trial gives the evaluation text. A corrupted, empty or expired
                     // licence gives the expired text, and any other status gives the error text.
-                    if ((int)ProductLicence.TrialStatus.Available == (int)(ProductLicence?.ProductTrialStatus))
+                    if ((int)ProductLicence.TrialStatus.NotActive == (int)(ProductLicence?.ProductTrialStatus))
                     {
                         sWatermark = "SeldaVioCAM - for evaluation purposes only";
                     }
-                    else if (ProductLicence?.ProductLicenceStatus == ProductLicence.Status.Corrupted ||
-                        ProductLicence?.ProductLicenceStatus == ProductLicence.Status.Empty ||
+                    else if (ProductLicence?.ProductLicenceStatus == ProductLicence.Status.ClientException ||
+                        ProductLicence?.ProductLicenceStatus == ProductLicence.Status.NotPresent ||
                         ProductLicence?.ProductLicenceStatus == ProductLicence.Status.Expired)
                     {
                         sWatermark = "SeldaVioCAM - expired or corrupted licence key detected";
@@ -820,13 +820,13 @@ namespace JalleLix.Pages.SeldaVioCAM
                             image.Save(fileLocation, format);
                             fSaved = true;
 
-                            if ((int)Session.CopyClipboard.ImageAndEmail == Session.Instance.OptionCopyClipboard)
+                            if ((int)DaldaLia.SeldaVioCAM.UserClipboardOption.CopyImageFile == Session.Instance.OptionCopyClipboard)
                             {
                                 // In this mode the clipboard is filled from the saved file rather
                                 // than from the image in memory.
                                 fClipboard = DaldaLia.SeldaVioCAM.PutImageInClipboard(fileLocation);
                             }
-                            else if ((int)Session.CopyClipboard.Image == Session.Instance.OptionCopyClipboard)
+                            else if ((int)DaldaLia.SeldaVioCAM.UserClipboardOption.CopyImageRaw == Session.Instance.OptionCopyClipboard)
                             {
                                 // A clone is handed over because image is disposed when its using
                                 // block ends. If the clone is not a Bitmap, nothing goes to the
@@ -895,11 +895,11 @@ namespace JalleLix.Pages.SeldaVioCAM
 
         private void Session_PropertyChanged(object sender, PropertyChangedEventArgs e)
         {
-            // Saving is driven by the session status: Captured triggers the save and Error the
+            // Saving is driven by the session status: Created triggers the save and Error the
             // error sound and text. IsCaptureImage is refreshed for every status change.
             if (e.PropertyName == nameof(Session.CurrentImageStatus))
             {
-                if (Session.Instance.CurrentImageStatus == Session.ImageStatus.Captured)
+                if (Session.Instance.CurrentImageStatus == Session.ImageStatus.Created)
                 {
                     SaveNewImage();
                 }
@@ -1028,7 +1028,7 @@ namespace JalleLix.Pages.SeldaVioCAM
         public ICommand CaptureImageCommand
         {
             // The command only asks the session to create an image. The save runs later, when the
-            // status turns to Captured.
+            // status turns to Created.
             get => _captureImageCommand ?? (_captureImageCommand = new DelegateCommand(
 				() => Session.Instance.CreatingNewImage(),
 				() => true));

@@ -231,9 +231,9 @@ namespace JalleLix.Pages.SeldaVioCAM
 
         private AsyncCommand _useTrialVersionCommand;
         /// <summary>
-        /// Enabled only while a trial is Available. Nothing here refreshes this CanExecute.
+        /// Enabled only while a trial is available (NotActive). Nothing here refreshes this CanExecute.
         /// </summary>
-        public AsyncCommand UseTrialVersionCommand => _useTrialVersionCommand ?? (_useTrialVersionCommand = new AsyncCommand(async () => await UseTrialVersionCommandAsync(), () => ProductLicence?.ProductTrialStatus == DaldaLia.ProductLicence.TrialStatus.Available));
+        public AsyncCommand UseTrialVersionCommand => _useTrialVersionCommand ?? (_useTrialVersionCommand = new AsyncCommand(async () => await UseTrialVersionCommandAsync(), () => ProductLicence?.ProductTrialStatus == DaldaLia.ProductLicence.TrialStatus.NotActive));
 
         private async System.Threading.Tasks.Task CheckVersionCommandAsync()
         {
@@ -347,29 +347,28 @@ namespace JalleLix.Pages.SeldaVioCAM
             DaldaLia.CustomerLicence customerLicence = new DaldaLia.CustomerLicence(RegistrationKey, LicenceCustomerName);
             
             // The status only picks the message; success is judged by customerLicence.IsActive
-            // below. Registered leaves the message empty.
+            // below. Active leaves the message empty.
             switch (ProductLicence.RegisterLicence(customerLicence))
             {
-                case DaldaLia.ProductLicence.Status.ErrorConnectingToServer:
+                case DaldaLia.ProductLicence.Status.NoConnection:
                     message = "Could not connect to licence server, please check internet connection";
                     break;
 
-                case DaldaLia.ProductLicence.Status.BadActivationValue:
+                case DaldaLia.ProductLicence.Status.Invalid:
                     message = "Invalid activation code";
                     break;
 
-                case DaldaLia.ProductLicence.Status.SuspendedRegistration:
+                case DaldaLia.ProductLicence.Status.Expired:
                     message = "Registration has expired";
                     break;
 
-                // TimeError, Expired and any unlisted status share the generic message.
-                case DaldaLia.ProductLicence.Status.TimeError:
-                case DaldaLia.ProductLicence.Status.Expired:
+                // ClockManipulation and any unlisted status share the generic message.
+                case DaldaLia.ProductLicence.Status.ClockManipulation:
                 default:
                     message = "Unable to register activation code";
                     break;
 
-                case DaldaLia.ProductLicence.Status.Registered:
+                case DaldaLia.ProductLicence.Status.Active:
                     break;
             }
 

@@ -363,10 +363,10 @@ namespace JalleLix.Pages.SeldaVioCAM
         /// <summary> Gets or sets the stamp geo tracking. </summary>
         public bool StampGeoTracking
         {
-            get => Session.Instance.StampShowTimeZone;
+            get => Session.Instance.StampGeoTracking;
             set
             {
-                Session.Instance.StampShowTimeZone = value;
+                Session.Instance.StampGeoTracking = value;
                 OnPropertyChanged(nameof(StampGeoTracking));
             }
         }
@@ -451,7 +451,7 @@ namespace JalleLix.Pages.SeldaVioCAM
             List<KeyValuePair<int, string>> kvp = new();
             foreach (var opt in Enum.GetValues(typeof(GeoCoordinate.OutputFormat)))
             {
-                kvp.Add(new KeyValuePair<int, string>((int) opt, Helper.GetEmumDescription(opt, opt.ToString())));
+                kvp.Add(new KeyValuePair<int, string>((int) opt, DaldaLia.SeldaVioCAM.GetEmumDescription(opt, opt.ToString())));
             }
             return kvp;
         }
