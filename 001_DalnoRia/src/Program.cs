@@ -5,7 +5,6 @@ using System.IO;
 using System.Text;
 using System.Windows.Forms;
 using DaldaLia.Domain;
-using DaldaLia.GeoCoordinate;
 using GeoUtility.GeoSystem.MapService.Info;
 using DaldaLia;
 using System.ComponentModel;
