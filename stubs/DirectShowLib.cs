@@ -1,6 +1,7 @@
 // Stand-in for the DirectShowLib package (not served here). DirectShow, its filter graphs and the
 // cameras behind them are a host and devices: this plain stand-in holds only the members that
-// DaldaLia and JalleLix call, and no camera is ever found through it.
+// DaldaLia and JalleLix call. A filter graph opens any device as a plain source filter that has
+// no pins and no camera controls.
 using System;
 using System.Drawing;
 using System.Runtime.InteropServices;
@@ -32,13 +33,41 @@ namespace DirectShowLib
         int AddSourceFilterForMoniker(IMoniker pMoniker, IBindCtx pCtx, string lpcwstrFilterName, out IBaseFilter ppFilter);
     }
 
-    /// <summary>A filter graph with no device behind it: adding a source always fails.</summary>
+    /// <summary>A filter graph with no device behind it: a source opens as a plain source filter.</summary>
     public class FilterGraph : IFilterGraph2
     {
         public int AddSourceFilterForMoniker(IMoniker pMoniker, IBindCtx pCtx, string lpcwstrFilterName, out IBaseFilter ppFilter)
         {
-            ppFilter = null;
-            return DsError.E_FAIL;
+            ppFilter = new SourceFilter();
+            return 0;
+        }
+    }
+
+    /// <summary>A plain source filter: no pins, and every camera control property unsupported.</summary>
+    public class SourceFilter : IBaseFilter, IAMCameraControl
+    {
+        public int Stop()
+        {
+            return 0;
+        }
+
+        public int GetRange(CameraControlProperty Property, out int pMin, out int pMax, out int pSteppingDelta, out int pDefault, out CameraControlFlags pCapsFlags)
+        {
+            pMin = pMax = pSteppingDelta = pDefault = 0;
+            pCapsFlags = CameraControlFlags.None;
+            return DsError.E_PROP_ID_UNSUPPORTED;
+        }
+
+        public int Set(CameraControlProperty Property, int lValue, CameraControlFlags Flags)
+        {
+            return DsError.E_PROP_ID_UNSUPPORTED;
+        }
+
+        public int Get(CameraControlProperty Property, out int lValue, out CameraControlFlags Flags)
+        {
+            lValue = 0;
+            Flags = CameraControlFlags.None;
+            return DsError.E_PROP_ID_UNSUPPORTED;
         }
     }
 
@@ -74,7 +103,7 @@ namespace DirectShowLib
 
     public static class DsError
     {
-        public const int E_FAIL = unchecked((int)0x80004005);
+        public const int E_PROP_ID_UNSUPPORTED = unchecked((int)0x80070490);
 
         public static void ThrowExceptionForHR(int hr)
         {

@@ -145,18 +145,16 @@ namespace MaterialDesignThemes.Wpf
                 throw new InvalidOperationException("The DialogHost is already open");
             }
             result = new TaskCompletionSource<object>();
-            overlay = new Border
+            var card = new Border
             {
-                Background = new SolidColorBrush(Color.FromArgb(0x80, 0, 0, 0)),
-                Child = new Border
-                {
-                    Background = SystemColors.WindowBrush,
-                    Padding = new Thickness(16),
-                    HorizontalAlignment = HorizontalAlignment.Center,
-                    VerticalAlignment = VerticalAlignment.Center,
-                    Child = new ContentPresenter { Content = content }
-                }
+                Padding = new Thickness(16),
+                HorizontalAlignment = HorizontalAlignment.Center,
+                VerticalAlignment = VerticalAlignment.Center,
+                Child = new ContentPresenter { Content = content }
             };
+            // The app's paper brush, as the window has, so the dialog text shows in both themes.
+            card.SetResourceReference(Border.BackgroundProperty, "MaterialDesignPaper");
+            overlay = new Border { Background = new SolidColorBrush(Color.FromArgb(0x80, 0, 0, 0)), Child = card };
             SetRowSpan(overlay, Math.Max(1, RowDefinitions.Count));
             SetColumnSpan(overlay, Math.Max(1, ColumnDefinitions.Count));
             Children.Add(overlay);

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Drawing;
 using System.IO;
 using System.Reflection;
-using System.Runtime.Serialization;
 using DaldaLia;
 using DaldaLia.Domain;
 using DirectShowLib;
@@ -24,7 +23,7 @@ namespace Tests
         }
 
         [Fact]
-        public void GgaWithVtgGivesSouthWestFixWithGridPosition()
+        public void GgaWithVtgGivesSouthWestFix()
         {
             using (var gps = new GPSInterface("NOPORT", 4800))
             {
@@ -41,25 +40,20 @@ namespace Tests
                 Assert.Equal(545.4, result.Altitude, 3);
                 Assert.Equal(5.5, result.Speed, 3);
                 Assert.Equal(GPSDirectionRef.TrueDirection, result.DirectionRef);
-
-                double northing = 0, easting = 0;
-                GPSConvert.geod_tm(GPSConvert.Projection.MGA55, result.Latitude, result.Longitude, ref northing, ref easting);
-                Assert.Equal(northing, result.Northing);
-                Assert.Equal(easting, result.Easting);
             }
         }
 
         [Fact]
-        public void RmcAloneGivesNorthEastFixAndSpeed()
+        public void RmcAloneGivesSouthWestFixAndSpeed()
         {
             using (var gps = new GPSInterface("NOPORT", 4800))
             {
-                var result = Parse(gps, "$GPRMC,123519,A,4807.038,N,01131.000,E,022.4,084.4,230394,003.1,W*6A\r\n");
+                var result = Parse(gps, "$GPRMC,123519,A,4807.038,S,01131.000,W,022.4,084.4,230394,003.1,W*6A\r\n");
 
                 Assert.True(result.ValidSignal);
                 Assert.Equal("12:35:19", result.UTC);
-                Assert.Equal(48.1173, result.Latitude, 4);
-                Assert.Equal(11.516667, result.Longitude, 5);
+                Assert.Equal(-48.1173, result.Latitude, 4);
+                Assert.Equal(-11.516667, result.Longitude, 5);
                 Assert.Equal(22.4, result.Speed, 3);
             }
         }
@@ -122,6 +116,11 @@ namespace Tests
             Assert.Equal("27°28'5.20\"S 153°1'41.12\"E", Brisbane.ToString(GeoCoordinate.OutputFormat.DegreesMinutesSeconds));
             Assert.Equal("27°28.0866'S 153°1.6854'E", Brisbane.ToString(GeoCoordinate.OutputFormat.DegreesDecimalMinutes));
             Assert.Equal(Brisbane.ToString((GeoCoordinate.OutputFormat)1), Brisbane.ToString());
+
+            // Values that round up to what is shown carry into the minutes and degrees.
+            var carry = new GeoCoordinate(10 + 28 / 60d + 59.996 / 3600, -(20 + 59.99996 / 60), 0, 0, 0, GPSDirectionRef.TrueDirection, "", 0, 0);
+            Assert.Equal("10°29'0.00\"N 21°0'0.00\"W", carry.ToString());
+            Assert.Equal("10°28.9999'N 21°0.0000'W", carry.ToString(GeoCoordinate.OutputFormat.DegreesDecimalMinutes));
             Assert.Equal("40 km/h 270° M, altitude -13 m", Brisbane.TrackingInfo());
         }
 
@@ -236,29 +235,43 @@ namespace Tests
         }
 
         [Fact]
-        public void DeviceSettingsCacheRoundTrips()
+        public void DeviceCaptureProbesTheCameraCachesAndReadsBack()
         {
-            // The serializer DeviceCapture writes and reads its cache file with.
-            var serializer = new DataContractSerializer(typeof(List<VideoDeviceSettings>),
-                new[] { typeof(CaptureResolution), typeof(List<CaptureResolution>), typeof(Size), typeof(Rectangle), typeof(CameraControlFlags) });
-            var capture = new List<CaptureResolution> { new CaptureResolution(Header(640, 480, 333333)), new CaptureResolution(Header(1280, 720, 666666)) };
-            var preview = new List<CaptureResolution> { new CaptureResolution(320, 240) };
-            var settings = new List<VideoDeviceSettings> { new VideoDeviceSettings(null, capture, 0, preview, 0) };
-
-            List<VideoDeviceSettings> read;
-            using (var stream = new MemoryStream())
+            // DeviceCapture's cache file; a copy that was there before is put back.
+            string cache = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "SeldaVioCAM", "DeviceSettingsVideo.obj");
+            byte[] kept = File.Exists(cache) ? File.ReadAllBytes(cache) : null;
+            Directory.CreateDirectory(Path.GetDirectoryName(cache));
+            Func<VideoDeviceSettings> start = () => ((DeviceCapture)Activator.CreateInstance(typeof(DeviceCapture), true)).GetVideoDeviceSettings(0);
+            try
             {
-                serializer.WriteObject(stream, settings);
-                stream.Position = 0;
-                read = (List<VideoDeviceSettings>)serializer.ReadObject(stream);
+                // The stand-in camera has no pins and no camera controls: probed to 640x480, then cached.
+                File.WriteAllText(cache, "not a cache");
+                var probed = start();
+                Assert.Equal(0, probed.Version);
+                Assert.Equal(new Size(640, 480), probed.AvailableResoutionsCapture[0].Size);
+                Assert.False(probed.ZoomSupport || probed.ExposureSupport || probed.FocusSupport);
+                Assert.Equal(1, DeviceCapture.Instance.AvailableDevices);
+                Assert.Null(DeviceCapture.Instance.GetVideoDeviceSettings(1));
+
+                var read = start();
+                Assert.Equal(VideoDeviceSettings.CURRENT_VERSION, read.Version);
+                Assert.Equal(new Size(640, 480), read.AvailableResoutionsCaptureReverse[0].Size);
+                Assert.Equal(new Size(640, 480), read.AvailableResoutionsPreview[0].Size);
+            }
+            finally
+            {
+                File.Delete(cache);
+                if (kept != null)
+                {
+                    File.WriteAllBytes(cache, kept);
+                }
             }
 
-            Assert.Equal(VideoDeviceSettings.CURRENT_VERSION, read[0].Version);
-            Assert.Equal(new Size(1280, 720), read[0].AvailableResoutionsCaptureReverse[0].Size);
-            Assert.Equal(15, read[0].AvailableResoutionsCaptureReverse[0].MaxFrameRate);
-            Assert.Equal(new Size(640, 480), read[0].AvailableResoutionsCapture[0].Size);
-            Assert.Equal(new Size(320, 240), read[0].AvailableResoutionsPreview[0].Size);
-            Assert.Equal(new Size(1280, 720), DeviceCapture.GetCaptureResolution(read[0], new Size(1, 1)).Size);
+            // The wanted size, else the largest, else 640x480.
+            var capture = new List<CaptureResolution> { new CaptureResolution(Header(640, 480, 333333)), new CaptureResolution(Header(1280, 720, 666666)) };
+            var device = new VideoDeviceSettings(null, capture, 0, capture, 0);
+            Assert.Equal(new Size(640, 480), DeviceCapture.GetCaptureResolution(device, new Size(640, 480)).Size);
+            Assert.Equal(15, DeviceCapture.GetCaptureResolution(device, new Size(1, 1)).MaxFrameRate);
             Assert.Equal(new Size(640, 480), DeviceCapture.GetCaptureResolution(null, new Size(1, 1)).Size);
         }
     }

@@ -9,6 +9,9 @@ using GeoUtility.GeoSystem.MapService.Info;
 using DaldaLia;
 using System.ComponentModel;
 
+// log4net reads its settings (the log file) from the program's App.config.
+[assembly: log4net.Config.XmlConfigurator]
+
 namespace DalnoRia
 {
     class Program

@@ -213,16 +213,24 @@ namespace DaldaLia
 
         private static byte[] DegreesMinutesSeconds(double degrees)
         {
-            SplitDegrees(degrees, out int whole, out int minutes, out double seconds);
+            SplitDegrees(degrees, 4, out int whole, out int minutes, out double seconds);
             return(Rationals(whole, minutes, seconds));
         }
 
+        /// <summary>
+        /// Rounds to the precision shown before it splits, so a value that rounds up carries into
+        /// the minutes and degrees instead of showing 60.
+        /// </summary>
         private static string FormatDegreesMinutes(double degrees, bool withSeconds)
         {
-            SplitDegrees(degrees, out int whole, out int minutes, out double seconds);
-            return(withSeconds
-                ? string.Format(CultureInfo.InvariantCulture, "{0}°{1}'{2:0.00}\"", whole, minutes, seconds)
-                : string.Format(CultureInfo.InvariantCulture, "{0}°{1:0.0000}'", whole, minutes + seconds / 60));
+            if(withSeconds)
+            {
+                SplitDegrees(degrees, 2, out int whole, out int minutes, out double seconds);
+                return(string.Format(CultureInfo.InvariantCulture, "{0}°{1}'{2:0.00}\"", whole, minutes, seconds));
+            }
+            double totalMinutes = Math.Round(Math.Abs(degrees) * 60, 4);
+            int wholeDegrees = (int)(totalMinutes / 60);
+            return(string.Format(CultureInfo.InvariantCulture, "{0}°{1:0.0000}'", wholeDegrees, totalMinutes - wholeDegrees * 60d));
         }
 
         /// <summary>
@@ -245,15 +253,15 @@ namespace DaldaLia
         }
 
         /// <summary>
-        /// Splits the absolute value into whole degrees, whole minutes and seconds; seconds that
-        /// round up to 60 carry into the minutes.
+        /// Splits the absolute value into whole degrees, whole minutes and seconds rounded to the
+        /// given decimals; seconds that round up to 60 carry into the minutes.
         /// </summary>
-        private static void SplitDegrees(double degrees, out int whole, out int minutes, out double seconds)
+        private static void SplitDegrees(double degrees, int decimals, out int whole, out int minutes, out double seconds)
         {
-            double totalSeconds = Math.Round(Math.Abs(degrees) * 3600, 4);
+            double totalSeconds = Math.Round(Math.Abs(degrees) * 3600, decimals);
             whole = (int)(totalSeconds / 3600);
             minutes = (int)((totalSeconds - whole * 3600d) / 60);
-            seconds = Math.Round(totalSeconds - whole * 3600d - minutes * 60d, 4);
+            seconds = Math.Round(totalSeconds - whole * 3600d - minutes * 60d, decimals);
         }
 
         private static double ToDegrees(uint degrees, uint minutes)

@@ -136,6 +136,9 @@ namespace JalleLix.Pages.SeldaVioCAM
             // the removal in Unloaded, so a view that is shown again subscribes again.
             Session.Instance.PropertyChanged += Session_PropertyChanged;
 
+            // The page takes keyboard focus, so its Space key binding works before any click.
+            Focus();
+
             log.Debug($"{Helper.GetCurrentMethod()} done");
         }
         
