@@ -101,6 +101,19 @@ namespace DirectShowLib
         }
     }
 
+    public static class DsUtils
+    {
+        /// <summary>Frees the format block that a media type holds.</summary>
+        public static void FreeAMMediaType(AMMediaType mediaType)
+        {
+            if (mediaType.formatPtr != IntPtr.Zero)
+            {
+                Marshal.FreeCoTaskMem(mediaType.formatPtr);
+                mediaType.formatPtr = IntPtr.Zero;
+            }
+        }
+    }
+
     public static class DsError
     {
         public const int E_PROP_ID_UNSUPPORTED = unchecked((int)0x80070490);

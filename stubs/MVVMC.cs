@@ -171,13 +171,4 @@ namespace MVVMC
             CanExecuteChanged?.Invoke(this, EventArgs.Empty);
         }
     }
-
-    public static class CommandExtensions
-    {
-        /// <summary>Lets a field typed ICommand refresh its DelegateCommand.</summary>
-        public static void RaiseCanExecuteChanged(this ICommand command)
-        {
-            (command as DelegateCommand)?.RaiseCanExecuteChanged();
-        }
-    }
 }

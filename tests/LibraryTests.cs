@@ -77,6 +77,27 @@ namespace Tests
         }
 
         [Fact]
+        public void TailHeadingIsTheCompassBearingOfTheTravel()
+        {
+            // Four fixes 0.1' apart, each with a course, so the fourth takes the heading from the tail.
+            Func<string[], double> heading = fixes =>
+            {
+                using (var gps = new GPSInterface("NOPORT", 4800))
+                {
+                    GPSInterface.GPRMCResult result = null;
+                    foreach (string fix in fixes)
+                    {
+                        result = Parse(gps, "$GPRMC,123519,A," + fix + ",022.4,084.4,230394,003.1,W*6A\r\n");
+                    }
+                    return result.Direction;
+                }
+            };
+
+            Assert.Equal(90, heading(new[] { "4800.000,N,01130.000,E", "4800.000,N,01130.100,E", "4800.000,N,01130.200,E", "4800.000,N,01130.300,E" }), 6);
+            Assert.Equal(0, heading(new[] { "4800.000,N,01130.000,E", "4800.100,N,01130.000,E", "4800.200,N,01130.000,E", "4800.300,N,01130.000,E" }), 6);
+        }
+
+        [Fact]
         public void Mga55ProjectionPutsCentralMeridianOnFalseEastingAndInvertsBack()
         {
             double northing = 0, easting = 0;
@@ -226,6 +247,7 @@ namespace Tests
             var five = new CaptureResolution(Header(640, 480, 2000000));
             Assert.Equal(30, thirty.MaxFrameRate);
             Assert.Equal(5, five.MinFrameRate);
+            Assert.Equal(0, new CaptureResolution(Header(640, 480, 0)).MaxFrameRate);
             Assert.True(thirty == five);
             Assert.Equal(thirty.GetHashCode(), five.GetHashCode());
             Assert.True(thirty != null);

@@ -82,7 +82,7 @@ namespace DalnoRia
         private const short CONFIG_DEFAULT_AUDIO_CHANNEL = 1;
         private const int CONFIG_DEFAULT_AUDIO_COMPRESSOR_INDEX = -1;
         private const int CONFIG_DEFAULT_AUDIO_SAMPLING_RATE = 11025;
-        private const short CONFIG_DEFAULT_AUDIO_SAMPLING_SIZE = 18;
+        private const short CONFIG_DEFAULT_AUDIO_SAMPLING_SIZE = 16;
         private const bool CONFIG_DEFAULT_AUDIO_VIA_PCI = false;
         private const string CONFIG_DEFAULT_EVENT_POST_CAPTURE = "";
         private const string CONFIG_DEFAULT_GPS_BAUD_RATE = "4800";
@@ -293,8 +293,11 @@ namespace DalnoRia
                         continue;
                     }
 
-                    // Try and see if the number of seconds was passed
-                    int.TryParse(var, out timeoutSeconds);
+                    // Try and see if the number of seconds was passed; other words keep it
+                    if (int.TryParse(var, out int seconds))
+                    {
+                        timeoutSeconds = seconds;
+                    }
                 }
             }
 

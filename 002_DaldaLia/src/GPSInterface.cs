@@ -385,7 +385,7 @@ namespace DaldaLia {
       if (process) {
         // GGA is preferred. Its fields are UTC, latitude, N/S, longitude, E/W, fix quality,
         // satellites, HDOP, altitude.
-        if (null != GPS_Sentance_Fix && 8 < GPS_Sentance_Fix.Length) {
+        if (null != GPS_Sentance_Fix && 9 < GPS_Sentance_Fix.Length) {
           int offset = 1;
           result.UTC = ConvertDateTime(GPS_Sentance_Fix[offset++]);
           result.Latitude = ConvertDegreeMinute(GPS_Sentance_Fix[offset++]);
@@ -477,19 +477,20 @@ namespace DaldaLia {
               Lat /= _WGS84_Tail_Lat.Count;
               Long /= _WGS84_Tail_Long.Count;
 
-              // The vector points from the current fix to the tail average. Example: dX = -1, dY =
-              // -1 gives atan2 = -135 degrees, plus 90 gives -45, normalised to 315.
+              // The vector points from the current fix to the tail average, against the travel, and
+              // the result is a compass bearing of the travel. Example: dX = -1, dY = -1 (tail to
+              // the south-west) gives atan2(-1, 1) = -45 degrees, plus 90 gives 45 (north-east).
               double dX = Long - Longitude;
               double dY = Lat - Latitude;
 
               if (0 != dX) {
-                Direction = Math.Atan2(dY, dX) * (180 / Math.PI);
+                Direction = Math.Atan2(dY, -dX) * (180 / Math.PI);
               }
               else if (0 < dY) {
-                Direction = 0;
+                Direction = 90;
               }
               else if (0 > dY) {
-                Direction = Math.PI;
+                Direction = -90;
               }
               else {
                 Direction = 0;

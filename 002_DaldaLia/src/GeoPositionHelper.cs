@@ -141,13 +141,13 @@ namespace DaldaLia
                     }
                     if (GeoWatcher != null)
                     {
-                        // The watcher is stopped and disposed only when its status is not NoData.
-                        // The reference is cleared in both cases.
+                        // The watcher is stopped only when its status is not NoData. It is disposed
+                        // and the reference cleared in both cases.
                         if (GeoWatcher.Status != GeoPositionStatus.NoData)
                         {
                             GeoWatcher.Stop();
-                            GeoWatcher.Dispose();
                         }
+                        GeoWatcher.Dispose();
                         GeoWatcher = null;
                     }
                     
@@ -317,10 +317,11 @@ namespace DaldaLia
                     double dGPSAltitude = device_GeoCoordinate.Altitude;
                     
                     // Speed and Course are NaN when the location service does not know them.
-                    // GetDouble turns that into 0.
-                    double dGPSHSpeedKph = GetDouble(device_GeoCoordinate.Speed);
+                    // GetDouble turns that into 0. Speed comes in metres per second, and Course is
+                    // relative to true north.
+                    double dGPSHSpeedKph = GetDouble(device_GeoCoordinate.Speed) * 3.6;
                     double dGPSDirection = GetDouble(device_GeoCoordinate.Course);
-                    var directionRef = ExifLibrary.GPSDirectionRef.MagneticDirection;
+                    var directionRef = ExifLibrary.GPSDirectionRef.TrueDirection;
 
                     // Only the UTC time of day is kept, in 24-hour form, e.g. 14:05:09. The date
                     // is dropped.

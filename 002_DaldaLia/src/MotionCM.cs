@@ -283,8 +283,8 @@ namespace DaldaLia {
     private bool StopGps() {
       log.Debug("start");
       bool result = false;
-      // Stopping is tried only after the status has reached acquiring or later.
-      if (Status.GpsStartedAcquiring <= CurrentStatus && RESULT_SUCCESS == NativeMethods.MCMAPI_GpsStop()) {
+      // Stopping is tried only while the connection is open.
+      if (Status.Open <= CurrentStatus && RESULT_SUCCESS == NativeMethods.MCMAPI_GpsStop()) {
         result = true;
         GpsStartedManually = false;
       }

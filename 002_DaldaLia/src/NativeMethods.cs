@@ -114,6 +114,9 @@ namespace DaldaLia
         [DllImport(KERNEL32, SetLastError = true)]
         internal static extern uint FormatMessage(uint dwFlags, IntPtr lpSource, uint dwMessageId, uint dwLanguageId, ref IntPtr lpBuffer, uint nSize, IntPtr Arguments);
 
+        [DllImport(KERNEL32)]
+        internal static extern IntPtr LocalFree(IntPtr hMem);
+
         [DllImport(KERNEL32, SetLastError = true)]
         [return: MarshalAs(UnmanagedType.Bool)]
         internal static extern bool GetCommState(IntPtr hFile, ref DCB lpDCB);

@@ -30,7 +30,7 @@ namespace DaldaLia
         /// </summary>
         public static readonly Version SOFTWARE_CURRENT_VERSION = Assembly.GetExecutingAssembly().GetName().Version;
 
-        private const string SOFTWARE_LATEST_VERSION_URL = "http://activate.vendor.example/version.xml";
+        private const string SOFTWARE_LATEST_VERSION_URL = "https://activate.vendor.example/version.xml";
         private const string XML_ATTRIBUTE_APPLICATION_NAME = "geotabcam";
 
         protected static readonly ILog log = LogManager.GetLogger(typeof(SeldaVioCAM));
@@ -359,7 +359,7 @@ namespace DaldaLia
                 XmlSerializer ser = new XmlSerializer(typeof(VersionInfo));
                 VersionInfo versionInfo = null;
 
-                WebClient webClient = new WebClient();
+                using WebClient webClient = new WebClient();
                 webClient.Proxy = GetWebProxy();
                 using(MemoryStream xml = new MemoryStream(await webClient.DownloadDataTaskAsync(new Uri(SOFTWARE_LATEST_VERSION_URL))))
                 {

@@ -74,12 +74,12 @@ namespace DaldaLia
 
             if (byteSize < 5 || byteSize > 8)
             {
-                throw new System.ArgumentOutOfRangeException(@"The number of data bits must be 5 to 8 bits.", nameof(byteSize));
+                throw new System.ArgumentOutOfRangeException(nameof(byteSize), @"The number of data bits must be 5 to 8 bits.");
             }
 
             if (baudRate < 110 || baudRate > 256000)
             {
-                throw new System.ArgumentOutOfRangeException(@"Invalid baud rate specified.", nameof(baudRate));
+                throw new System.ArgumentOutOfRangeException(nameof(baudRate), @"Invalid baud rate specified.");
             }
 
             // && binds tighter than ||, so this rejects two cases: 5 data bits with two stop bits,
@@ -118,8 +118,10 @@ namespace DaldaLia
             bool bSuccess = false;
             try
             {
+                // A handle from an earlier Open is closed first, so it cannot leak.
+                this.CloseSerialCom();
                 pHandle = NativeMethods.CreateFile(this.sPortName,
-                                                   System.IO.FileAccess.Read,
+                                                   System.IO.FileAccess.ReadWrite,
                                                    System.IO.FileShare.Read,
                                                    IntPtr.Zero,
                                                    System.IO.FileMode.Open,
@@ -134,8 +136,9 @@ namespace DaldaLia
                     else
                     {
                         // A port that opened but could not be configured is closed again, so Open
-                        // never leaves a half-set-up handle.
-                        this.Dispose();
+                        // never leaves a half-set-up handle. The object is not disposed, so a later
+                        // Open and Dispose still work.
+                        this.CloseSerialCom();
                     }
                 }
 
@@ -261,6 +264,7 @@ namespace DaldaLia
                 if (pBuffer != IntPtr.Zero)
                 {
                     sLastError = Marshal.PtrToStringAnsi(pBuffer);
+                    NativeMethods.LocalFree(pBuffer);
                 }
             }
 
@@ -399,14 +403,11 @@ namespace DaldaLia
         #region Private Methods
         protected virtual void Dispose(bool disposing)
         {
-            // The flag makes the close happen at most once, even when Dispose is called repeatedly
-            // or after a failed Open.
+            // The flag makes the close happen at most once, even when Dispose is called repeatedly.
+            // The handle is native, so the finalizer closes it too.
             if (!this.disposed)
             {
-                if (disposing)
-                {
-                    this.CloseSerialCom();
-                }
+                this.CloseSerialCom();
 
                 this.disposed = true;
             }
@@ -482,9 +483,9 @@ namespace DaldaLia
                     timeouts.ReadIntervalTimeout = 1;
                     timeouts.ReadTotalTimeoutMultiplier = 1;
                     timeouts.ReadTotalTimeoutConstant = 1;
-                    // Writes have the same bound: a 64-byte write may take up to 64 × 1 + 1 = 65
-                    // ms.
-                    timeouts.WriteTotalTimeoutMultiplier = 1;
+                    // Writes allow one 11-bit frame per byte at the baud rate, rounded down, plus 1
+                    // ms: at 4800 baud a 64-byte write may take up to 64 × 3 + 1 = 193 ms.
+                    timeouts.WriteTotalTimeoutMultiplier = (uint)(11000 / this.iBaudRate) + 1;
                     timeouts.WriteTotalTimeoutConstant = 1;
                     if (NativeMethods.SetCommTimeouts(this.pHandle, ref timeouts))
                     {

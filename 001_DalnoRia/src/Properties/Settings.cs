@@ -123,7 +123,7 @@ namespace DalnoRia.Properties
         [UserScopedSetting, DefaultSettingValue("1")]
         public short AudioChannel { get => (short)this[nameof(AudioChannel)]; set => this[nameof(AudioChannel)] = value; }
 
-        [UserScopedSetting, DefaultSettingValue("18")]
+        [UserScopedSetting, DefaultSettingValue("16")]
         public short AudioSamplingSize { get => (short)this[nameof(AudioSamplingSize)]; set => this[nameof(AudioSamplingSize)] = value; }
 
         [UserScopedSetting, DefaultSettingValue("11025")]

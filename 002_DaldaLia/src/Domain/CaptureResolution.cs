@@ -44,8 +44,9 @@ namespace DaldaLia.Domain
 
 			// AvgTimePerFrame is in 100 ns units, so 10,000,000 divided by it gives frames per
 			// second. For example, 333,333 gives 30. The long division truncates, so 30.00003
-			// becomes 30. Min and max are equal because one header describes one rate.
-			MaxFrameRate = MinFrameRate = 10000000L / videoInfoHeader.AvgTimePerFrame;
+			// becomes 30. Min and max are equal because one header describes one rate. A header
+			// without a frame time gives 0.
+			MaxFrameRate = MinFrameRate = videoInfoHeader.AvgTimePerFrame != 0 ? 10000000L / videoInfoHeader.AvgTimePerFrame : 0;
 		}
 		protected CaptureResolution( VideoInfoHeader		videoInfoHeader,
 									 VideoStreamConfigCaps	videoStreamConfigCaps,
@@ -55,8 +56,8 @@ namespace DaldaLia.Domain
 			this.setVideoInfoHeader( videoInfoHeader );
 			// The longest interval gives the lowest rate. MaxFrameInterval 2,000,000 gives 5 fps,
 			// and MinFrameInterval 333,333 gives 30 fps.
-			MinFrameRate			= 10000000L / videoStreamConfigCaps.MaxFrameInterval;
-			MaxFrameRate			= 10000000L / videoStreamConfigCaps.MinFrameInterval;
+			MinFrameRate			= videoStreamConfigCaps.MaxFrameInterval != 0 ? 10000000L / videoStreamConfigCaps.MaxFrameInterval : 0;
+			MaxFrameRate			= videoStreamConfigCaps.MinFrameInterval != 0 ? 10000000L / videoStreamConfigCaps.MinFrameInterval : 0;
 			CapabilityIndex			= iStreamCapabilityIndex;
 		}
 

@@ -219,8 +219,10 @@ namespace DaldaLia.Domain
 						retVal.Add( newItem );
 					}
 
+					DsUtils.FreeAMMediaType( mediaTypes[ 0 ] );
 					enumMediaTypes.Next( 1, mediaTypes, fetched );
 				}
+				Marshal.ReleaseComObject( enumMediaTypes );
 			}
 			catch ( Exception exc )
 			{

@@ -81,7 +81,7 @@ namespace DaldaLia.Domain
 			FocusCameraControlFlags				= (CameraControlFlags)info.GetValue( "FocusCameraControlFlags", typeof( CameraControlFlags ) );
 		}
 
-		protected VideoDeviceSettings() : this( null, null, -1, null, -1 ) { }
+		protected VideoDeviceSettings() : this( null, new List<CaptureResolution>(), -1, new List<CaptureResolution>(), -1 ) { }
 
 		public List<CaptureResolution>			AvailableResoutionsCapture { get; private set; }
 		public List<CaptureResolution>			AvailableResoutionsCaptureReverse { get; private set; }
@@ -173,7 +173,7 @@ namespace DaldaLia.Domain
 		/// <summary>
 		/// Opens the device as a source filter in a new graph and reads the IAMCameraControl
 		/// ranges. The three properties are independent. A failing GetRange leaves its Support flag
-		/// false and its values at 0.
+		/// false and its values at 0, and so does a filter without IAMCameraControl.
 		/// </summary>
 		private void SetCameraControl( DsDevice pDevice )
 		{
@@ -187,6 +187,7 @@ namespace DaldaLia.Domain
 			// Query for zoom, exposure and focus controls via IAMCameraControl
 			// **************************************************************************
 			var cameraControl			= cameraFilter as IAMCameraControl;
+			if ( cameraControl == null ) return;		// no camera controls: all Support flags stay false
 
 			// Zoom
 			var resultZoom				= cameraControl.GetRange( CameraControlProperty.Zoom,

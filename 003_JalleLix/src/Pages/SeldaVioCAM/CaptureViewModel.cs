@@ -298,7 +298,7 @@ namespace JalleLix.Pages.SeldaVioCAM
             {
                 _selectedResolution = value;
                 // pre-compute portrait value as well
-                _selectedResolutionPortrait = new CaptureResolution(new System.Drawing.Size(SelectedResolution.Height, SelectedResolution.Width));
+                _selectedResolutionPortrait = value == null ? null : new CaptureResolution(new System.Drawing.Size(value.Height, value.Width));
                 if (value != null)
                 {
                     // Only a non-null resolution is written to the session, so the session keeps
@@ -566,8 +566,8 @@ namespace JalleLix.Pages.SeldaVioCAM
                 _timer.Tick += _timer_Tick;
                 _timer.Interval = new TimeSpan(0, 0, 1);
                 _timer.Tag = DateTime.Now;
-                _timer.Start();
             }
+            _timer.Start(); // OnLeave stopped it
         }
 
         #endregion Public Methods/Constructors
@@ -1051,7 +1051,7 @@ namespace JalleLix.Pages.SeldaVioCAM
                 () => Session.Instance.SavedImages.Count > 0));
         }
 
-        private ICommand _exitCommand;
+        private DelegateCommand _exitCommand;
         public ICommand ExitCommand
         {
             get => _exitCommand ?? (_exitCommand = new DelegateCommand(
@@ -1067,7 +1067,7 @@ namespace JalleLix.Pages.SeldaVioCAM
                 () => true));
         }
 
-        private ICommand _openImageCommand;
+        private DelegateCommand _openImageCommand;
         public ICommand OpenImageCommand
         {
             get => _openImageCommand ?? (_openImageCommand = new DelegateCommand(

@@ -213,10 +213,10 @@ namespace JalleLix.Pages.SeldaVioCAM
         private AsyncCommand _composeSupportEmailCommand;
         public AsyncCommand ComposeSupportEmailCommand => _composeSupportEmailCommand ?? (_composeSupportEmailCommand = new AsyncCommand(async () => await ComposeSupportEmailCommandAsync(), () => true));
 
-        private ICommand _downloadVersionURLCommand;
+        private DelegateCommand _downloadVersionURLCommand;
         public ICommand DownloadVersionURLCommand => _downloadVersionURLCommand ?? (_downloadVersionURLCommand = new DelegateCommand(() => { Process.Start(DownloadVersionURL); }, () => !string.IsNullOrEmpty(DownloadVersionURL)));
 
-        private ICommand _exitCommand;
+        private DelegateCommand _exitCommand;
         /// <summary>
         /// Exit is allowed only while unregistered. Its CanExecute is refreshed after a failed
         /// registration.

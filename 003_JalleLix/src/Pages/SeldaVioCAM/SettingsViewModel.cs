@@ -31,9 +31,9 @@ namespace JalleLix.Pages.SeldaVioCAM
 
         ICommand _browseSavedPictureFileNameCommand;
 
-        ICommand _clearLaunchFileNameCommand;
+        DelegateCommand _clearLaunchFileNameCommand;
 
-        ICommand _selectBackgroundCommand;
+        DelegateCommand _selectBackgroundCommand;
 
         ICommand _selectFontCommand;
 
