@@ -222,10 +222,10 @@ namespace Tests
         [Fact]
         public void EnumDescriptionFallsBackToDefault()
         {
-            Assert.Equal("Copy captured image to clipboard as file", SeldaVioCAM.GetEmumDescription(SeldaVioCAM.UserClipboardOption.CopyImageFile));
-            Assert.Equal("Connection ready", SeldaVioCAM.GetEmumDescription(MotionCM.Status.Ready));
-            Assert.Equal("none", SeldaVioCAM.GetEmumDescription((SeldaVioCAM.UserClipboardOption)42, "none"));
-            Assert.Equal("plain", SeldaVioCAM.GetEmumDescription(GPSConvert.Projection.MGA55, "plain"));
+            Assert.Equal("Copy captured image to clipboard as file", SeldaVioCAM.GetEnumDescription(SeldaVioCAM.UserClipboardOption.CopyImageFile));
+            Assert.Equal("Connection ready", SeldaVioCAM.GetEnumDescription(MotionCM.Status.Ready));
+            Assert.Equal("none", SeldaVioCAM.GetEnumDescription((SeldaVioCAM.UserClipboardOption)42, "none"));
+            Assert.Equal("plain", SeldaVioCAM.GetEnumDescription(GPSConvert.Projection.MGA55, "plain"));
         }
     }
 

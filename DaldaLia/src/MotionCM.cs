@@ -87,7 +87,7 @@ namespace DaldaLia {
       get {
         // Shows the enum's Description text together with the API version read when the connection
         // opened.
-        return SeldaVioCAM.GetEmumDescription(CurrentStatus, "MotionCM version: " + Version.ToString());
+        return SeldaVioCAM.GetEnumDescription(CurrentStatus, "MotionCM version: " + Version.ToString());
       }
     }
 

@@ -274,7 +274,7 @@ namespace DaldaLia
         /// Buttons with a background image get a copy scaled to the button size as their Image.
         /// Every other control is searched recursively for nested buttons.
         /// </summary>
-        public static void CovertButtonBackgroundToImage(Control.ControlCollection cc)
+        public static void ConvertButtonBackgroundToImage(Control.ControlCollection cc)
         {
             foreach(Control c in cc)
             {
@@ -286,7 +286,7 @@ namespace DaldaLia
                 }
                 else
                 {
-                    CovertButtonBackgroundToImage(c.Controls);
+                    ConvertButtonBackgroundToImage(c.Controls);
                 }
             }
         }
@@ -332,7 +332,7 @@ namespace DaldaLia
         /// member, such as an undefined number, gives no field and returns defDesc. A null
         /// enumValue throws.
         /// </summary>
-        public static string GetEmumDescription(object enumValue, string defDesc = "")
+        public static string GetEnumDescription(object enumValue, string defDesc = "")
         {
             FieldInfo fieldInfo = enumValue.GetType().GetField(enumValue.ToString());
             if(null!=fieldInfo)
@@ -574,7 +574,7 @@ namespace DaldaLia
         public enum UserClipboardOption
         {
             /// <summary>
-            /// These texts are what GetEmumDescription returns for each option.
+            /// These texts are what GetEnumDescription returns for each option.
             /// </summary>
             [Description("Do not copy image to clipboard")]
             DoNotCopy = 0,

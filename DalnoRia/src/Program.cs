@@ -388,7 +388,7 @@ namespace DalnoRia
             // in the list automatically.
             foreach (ExitCode exitCode in Enum.GetValues(typeof(ExitCode)))
             {
-                sb.AppendFormat("{0,4} - {1}{2}", (int)exitCode,  SeldaVioCAM.GetEmumDescription(exitCode), Environment.NewLine);
+                sb.AppendFormat("{0,4} - {1}{2}", (int)exitCode,  SeldaVioCAM.GetEnumDescription(exitCode), Environment.NewLine);
             }
 
             // Help is shown in a message box, not on the console, and blocks until it is closed.

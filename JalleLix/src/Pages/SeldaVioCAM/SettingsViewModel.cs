@@ -241,7 +241,7 @@ namespace JalleLix.Pages.SeldaVioCAM
                 foreach (var opt in Enum.GetValues(typeof(DaldaLia.SeldaVioCAM.UserClipboardOption)))
                 {
                     // The member name is passed as the default text alongside the enum value.
-                    kvp.Add(new KeyValuePair<int, string>((int) opt, DaldaLia.SeldaVioCAM.GetEmumDescription(opt, opt.ToString())));
+                    kvp.Add(new KeyValuePair<int, string>((int) opt, DaldaLia.SeldaVioCAM.GetEnumDescription(opt, opt.ToString())));
                 }
                 return kvp;
             }
@@ -451,7 +451,7 @@ namespace JalleLix.Pages.SeldaVioCAM
             List<KeyValuePair<int, string>> kvp = new();
             foreach (var opt in Enum.GetValues(typeof(GeoCoordinate.OutputFormat)))
             {
-                kvp.Add(new KeyValuePair<int, string>((int) opt, DaldaLia.SeldaVioCAM.GetEmumDescription(opt, opt.ToString())));
+                kvp.Add(new KeyValuePair<int, string>((int) opt, DaldaLia.SeldaVioCAM.GetEnumDescription(opt, opt.ToString())));
             }
             return kvp;
         }
