@@ -166,9 +166,9 @@ namespace DaldaLia
             }
 
             uint numBytes;
-            NativeOverlapped nо;
-            nо = new NativeOverlapped();
-            if (NativeMethods.WriteFile(this.pHandle, data, Convert.ToUInt32(data.Length), out numBytes, ref nо))
+            NativeOverlapped overlapped;
+            overlapped = new NativeOverlapped();
+            if (NativeMethods.WriteFile(this.pHandle, data, Convert.ToUInt32(data.Length), out numBytes, ref overlapped))
             {
                 return Convert.ToInt32(numBytes);
             }
@@ -286,9 +286,9 @@ namespace DaldaLia
             }
 
             uint numBytes;
-            NativeOverlapped nо;
-            nо = new NativeOverlapped();
-            if (NativeMethods.ReadFile(this.pHandle, data, Convert.ToUInt32(data.Length), out numBytes, ref nо))
+            NativeOverlapped overlapped;
+            overlapped = new NativeOverlapped();
+            if (NativeMethods.ReadFile(this.pHandle, data, Convert.ToUInt32(data.Length), out numBytes, ref overlapped))
             {
                 return Convert.ToInt32(numBytes);
             }
