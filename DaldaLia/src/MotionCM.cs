@@ -96,7 +96,7 @@ namespace DaldaLia {
     public bool IsAvailable {
       get {
         // Closed (0) still counts as available because ProcessConnection reopens it.
-        return 0 <= (int)CurrentStatus;
+        return Status.Closed <= CurrentStatus;
       }
     }
 
@@ -138,13 +138,13 @@ namespace DaldaLia {
       GeoCoordinate result = null;
 
       // Ensure correct connection status.
-      if (Status.OpenFailed == CurrentStatus || 0 == (int)CurrentStatus) {
+      if (Status.OpenFailed == CurrentStatus || Status.Closed == CurrentStatus) {
         // Only OpenFailed and Closed are retried. NonMotion and NotAvailable stay as they are.
         CurrentStatus = OpenConnection();
       }
 
       // Returns null unless the receiver reports a 2D or 3D fix.
-      if (0 < (int)CurrentStatus && IsMotionCMAvailable()) {
+      if (Status.Closed < CurrentStatus && IsMotionCMAvailable()) {
         uint uStatus = 0;
         NativeMethods.MCMAPI_GetGpsStatus(ref uStatus);
         log.DebugFormat("GpsStatus {0}", uStatus);
@@ -183,7 +183,7 @@ namespace DaldaLia {
     private void CloseConnection() {
       log.DebugFormat("start {0}", CurrentStatus);
       // Only a connection that opened is closed. The status becomes Closed even if closing throws.
-      if (0 < (int)CurrentStatus) {
+      if (Status.Closed < CurrentStatus) {
         log.Info("Closing connection");
         try {
           NativeMethods.MCMAPI_Close();

@@ -104,7 +104,7 @@ namespace DaldaLia.Domain
 			{
 				if ( Width == 0 ) return 0;
 
-				return (double)Height / (double)Width;
+				return (double)Height / Width;
 			}
 		}
 
@@ -204,8 +204,6 @@ namespace DaldaLia.Domain
 		{
 			if ( other == null ) return 1;
 
-			if ( other is null ) throw new ArgumentException( "Object is not a CaptureResolution" );
-
 			// Area comes first and width breaks ties. 640x480 and 480x640 both cover 307,200
 			// pixels, and 480x640 sorts first. The int product overflows once both sides exceed
 			// 46,340.
@@ -231,7 +229,7 @@ namespace DaldaLia.Domain
 		/// </summary>
 		public bool Equals( CaptureResolution other )
 		{
-			if ( other == (CaptureResolution)null ) return false;
+			if ( other is null ) return false;
 
 			return this.Size == other.Size;
 		}

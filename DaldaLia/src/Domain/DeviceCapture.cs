@@ -118,7 +118,7 @@ namespace DaldaLia.Domain
 			}
 			catch ( Exception exception )
 			{
-				log.Error( Helper.GetCurrentMethod( "DeleteCacheObject" ) ?? "", exception );
+				log.Error( Helper.GetCurrentMethod( "DeleteCacheObject" ), exception );
 			}
 		}
 
@@ -266,9 +266,7 @@ namespace DaldaLia.Domain
 
 			log.Info( $"{Helper.GetCurrentMethod( "InitDeviceVideoCapabilities" )} done, resolution count {availableResoutionsCapture.Count}" );
 
-			var ret = new VideoDeviceSettings( pDevice, availableResoutionsCapture, capabilitySizeCapture, availableResoutionsPreview, capabilitySizePreview );
-
-			return ret;
+			return new VideoDeviceSettings( pDevice, availableResoutionsCapture, capabilitySizeCapture, availableResoutionsPreview, capabilitySizePreview );
 		}
 
 		/// <summary>
@@ -344,9 +342,9 @@ namespace DaldaLia.Domain
 				try
 				{
 					log.Info( Helper.GetCurrentMethod( "InitVideoSettings" ) + " Cache video device settings" );
-					using ( FileStream reader = new FileStream( DEVICE_VIDEO_SETTINGS_OBJ, FileMode.CreateNew, FileAccess.ReadWrite ) )
+					using ( FileStream writer = new FileStream( DEVICE_VIDEO_SETTINGS_OBJ, FileMode.CreateNew, FileAccess.ReadWrite ) )
 					{
-						serializer.WriteObject( reader, listVideoDeviceSettings );
+						serializer.WriteObject( writer, listVideoDeviceSettings );
 					}
 				}
 				catch ( Exception exception )
