@@ -21,17 +21,17 @@ namespace JalleLix.Domain
         {
 
             // By default, true maps to Visible. A parameter of "False" inverts the mapping.
-            bool andTest = true;
+            bool visibleValue = true;
 
             string boolparam = parameter as string;
             if (boolparam != null)
             {
-                // An unparseable parameter makes TryParse set andTest to false, so "yes" behaves
+                // An unparseable parameter makes TryParse set visibleValue to false, so "yes" behaves
                 // like "False".
-                bool.TryParse(boolparam, out andTest);
+                bool.TryParse(boolparam, out visibleValue);
             }
             // Any value that is not a bool, null included, always collapses.
-            return value is bool boolValue && boolValue == andTest ? Visibility.Visible : Visibility.Collapsed;
+            return value is bool boolValue && boolValue == visibleValue ? Visibility.Visible : Visibility.Collapsed;
         }
 
         /// <summary>

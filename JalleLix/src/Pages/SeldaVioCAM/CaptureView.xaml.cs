@@ -52,8 +52,7 @@ namespace JalleLix.Pages.SeldaVioCAM
         private DrawingVisual GetDrawingVisual(UIElement elt, int imageWidth, int imageHeight)
         {
             var drawingVisual = new DrawingVisual();
-            var context = drawingVisual.RenderOpen();
-            using (context)
+            using (var context = drawingVisual.RenderOpen())
             {
                 context.DrawRectangle(new VisualBrush(elt), null, new Rect(new Point(0, 0),
                     new Point(imageWidth, imageHeight)));
@@ -74,11 +73,11 @@ namespace JalleLix.Pages.SeldaVioCAM
 
                 // At Angle0 or Angle180 the resolution is used as is. At 90 or 270 width and
                 // height swap, so 1920x1080 becomes 1080x1920.
-                var pictureRotated = System.Windows.Forms.SystemInformation.ScreenOrientation == System.Windows.Forms.ScreenOrientation.Angle0 ||
-                                     System.Windows.Forms.SystemInformation.ScreenOrientation == System.Windows.Forms.ScreenOrientation.Angle180;
+                var landscape = System.Windows.Forms.SystemInformation.ScreenOrientation == System.Windows.Forms.ScreenOrientation.Angle0 ||
+                                System.Windows.Forms.SystemInformation.ScreenOrientation == System.Windows.Forms.ScreenOrientation.Angle180;
 
-                var imageWidth = pictureRotated ? Session.Instance.SelectedResolution.Width : Session.Instance.SelectedResolution.Height;
-                var imageHeight = pictureRotated ? Session.Instance.SelectedResolution.Height : Session.Instance.SelectedResolution.Width;
+                var imageWidth = landscape ? Session.Instance.SelectedResolution.Width : Session.Instance.SelectedResolution.Height;
+                var imageHeight = landscape ? Session.Instance.SelectedResolution.Height : Session.Instance.SelectedResolution.Width;
                 log.Debug($"{Helper.GetCurrentMethod()} {dpi} dpi, {imageWidth}x{imageHeight} ");
 
                 var drawingVisual = GetDrawingVisual(cameraCaptureElement, imageWidth, imageHeight);

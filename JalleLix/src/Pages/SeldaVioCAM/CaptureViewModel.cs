@@ -102,7 +102,7 @@ namespace JalleLix.Pages.SeldaVioCAM
             {
                 // A new DrawingAttributes is built on every read. Each setter raises
                 // InkDrawingAttributes so the binding fetches a fresh copy.
-                DrawingAttributes inkDrawingAttributes = new()
+                return new DrawingAttributes
                 {
                     Color = (Color)ColorConverter.ConvertFromString(Properties.Settings.Default.InkDrawingAttributeColor),
                     FitToCurve = Properties.Settings.Default.InkDrawingAttributeFitToCurve,
@@ -112,7 +112,6 @@ namespace JalleLix.Pages.SeldaVioCAM
                     Width = Properties.Settings.Default.InkDrawingAttributeSize,
                     IsHighlighter = Properties.Settings.Default.InkDrawingAttributeIsHighlighter
                 };
-                return inkDrawingAttributes;
             }
         }
 
@@ -316,9 +315,8 @@ namespace JalleLix.Pages.SeldaVioCAM
             {
                 // Angle90 and Angle270 put the screen in portrait, so the swapped size is
                 // returned.
-                CaptureResolution invertedResolution = (System.Windows.Forms.SystemInformation.ScreenOrientation == System.Windows.Forms.ScreenOrientation.Angle90 || System.Windows.Forms.SystemInformation.ScreenOrientation == System.Windows.Forms.ScreenOrientation.Angle270) ?
+                return (System.Windows.Forms.SystemInformation.ScreenOrientation == System.Windows.Forms.ScreenOrientation.Angle90 || System.Windows.Forms.SystemInformation.ScreenOrientation == System.Windows.Forms.ScreenOrientation.Angle270) ?
                     _selectedResolutionPortrait : _selectedResolution;
-                return invertedResolution;
             }
         }
 
@@ -760,7 +758,7 @@ namespace JalleLix.Pages.SeldaVioCAM
                     {
                         // EventPostCapture, when set, is the program used instead of explorer. The
                         // path is quoted so spaces in it survive as one argument.
-                        Process.Start(string.IsNullOrWhiteSpace(Session.Instance.EventPostCapture) ? "explorer.exe" : Session.Instance.EventPostCapture, "\"" + lastImage + "\"");
+                        Process.Start(string.IsNullOrWhiteSpace(Session.Instance.EventPostCapture) ? DaldaLia.SeldaVioCAM.POST_CAPTURE_DEFAULT : Session.Instance.EventPostCapture, "\"" + lastImage + "\"");
                         bOpened = true;
                     }
                     catch (Exception ex)

@@ -73,13 +73,13 @@ namespace JalleLix.Pages.SeldaVioCAM
         {
             // True only for an exact, case-sensitive match, so a full path to the same program or
             // "Explorer.exe" reads as false.
-            get => Session.Instance.EventPostCapture == "explorer.exe";
+            get => Session.Instance.EventPostCapture == DaldaLia.SeldaVioCAM.POST_CAPTURE_DEFAULT;
 
             set
             {
                 // Unchecking clears the launch program entirely rather than restoring whatever
                 // path was set before.
-                EventPostCapture = value ? "explorer.exe" : string.Empty;
+                EventPostCapture = value ? DaldaLia.SeldaVioCAM.POST_CAPTURE_DEFAULT : string.Empty;
                 OnPropertyChanged(nameof(EventPostCaptureDefault));
             }
         }
@@ -194,8 +194,8 @@ namespace JalleLix.Pages.SeldaVioCAM
             }
         }
 
-        /// <summary> (Getter-Only) Gets the items GPS output fomat. </summary>
-        public List<KeyValuePair<int, string>> ItemsGPSOutputFormat => GetGPSOutputFomat();
+        /// <summary> (Getter-Only) Gets the items GPS output format. </summary>
+        public List<KeyValuePair<int, string>> ItemsGPSOutputFormat => GetGPSOutputFormat();
 
         /// <summary> (Getter-Only) Gets the items stamp date/time format. </summary>
         public List<KeyValuePair<string, string>> ItemsStampDateTimeFormat
@@ -446,7 +446,7 @@ namespace JalleLix.Pages.SeldaVioCAM
         /// Same shape as OptionCopyClipboardList: the key is the enum's integer value, as stored in
         /// GPSOutputFormat.
         /// </summary>
-        private List<KeyValuePair<int, string>> GetGPSOutputFomat()
+        private List<KeyValuePair<int, string>> GetGPSOutputFormat()
         {
             List<KeyValuePair<int, string>> kvp = new();
             foreach (var opt in Enum.GetValues(typeof(GeoCoordinate.OutputFormat)))
@@ -499,7 +499,7 @@ namespace JalleLix.Pages.SeldaVioCAM
                     () =>
                     {
                         // Get the image filename
-                        System.Windows.Forms.SaveFileDialog openFileDialog = new()
+                        System.Windows.Forms.SaveFileDialog saveFileDialog = new()
                         {
                             Title = "Capture Image",
                             FileName = SavedPictureFileName,
@@ -512,9 +512,9 @@ namespace JalleLix.Pages.SeldaVioCAM
                         };
 
                         // Cancel leaves the saved picture path unchanged.
-                        if (openFileDialog.ShowDialog() == System.Windows.Forms.DialogResult.OK)
+                        if (saveFileDialog.ShowDialog() == System.Windows.Forms.DialogResult.OK)
                         {
-                            SavedPictureFileName = openFileDialog.FileName;
+                            SavedPictureFileName = saveFileDialog.FileName;
                         }
                     },
                     () => true);
