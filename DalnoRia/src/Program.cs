@@ -255,35 +255,35 @@ namespace DalnoRia
             if (args.Length > 1)
             {
                 // Check switch params
-                foreach (string var in args)
+                foreach (string arg in args)
                 {
                     // Switch arguments, including "/p", are skipped. Only map service names,
                     // name=value pairs and a seconds value are taken from the rest.
-                    if (var.StartsWith(SWITCH_PREFIX.ToString()))
+                    if (arg.StartsWith(SWITCH_PREFIX.ToString()))
                     {
                         // continue silently
                         continue;
                     }
 
                     // Check if setting preferred mapping service
-                    if (MAPPING_SERVICE_BING.Equals(var, StringComparison.CurrentCultureIgnoreCase))
+                    if (MAPPING_SERVICE_BING.Equals(arg, StringComparison.CurrentCultureIgnoreCase))
                     {
                         preferedService = MapServer.VirtualEarth;
                         continue;
                     }
-                    if (MAPPING_SERVICE_YAHOO.Equals(var, StringComparison.CurrentCultureIgnoreCase))
+                    if (MAPPING_SERVICE_YAHOO.Equals(arg, StringComparison.CurrentCultureIgnoreCase))
                     {
                         preferedService = MapServer.YahooMaps;
                         continue;
                     }
-                    if (MAPPING_SERVICE_GOOGLE.Equals(var, StringComparison.CurrentCultureIgnoreCase))
+                    if (MAPPING_SERVICE_GOOGLE.Equals(arg, StringComparison.CurrentCultureIgnoreCase))
                     {
                         preferedService = MapServer.GoogleMaps;
                         continue;
                     }
 
                     // Check if setting value
-                    string[] configArgs = var.Split(SWITCH_CONFIG_SEP);
+                    string[] configArgs = arg.Split(SWITCH_CONFIG_SEP);
                     // A pair is used only when the text holds exactly one '='. "a=b=c" is not
                     // treated as a setting, so a value cannot itself contain '='.
                     if (configArgs.Length == 2)
@@ -294,7 +294,7 @@ namespace DalnoRia
                     }
 
                     // Try and see if the number of seconds was passed; other words keep it
-                    if (int.TryParse(var, out int seconds))
+                    if (int.TryParse(arg, out int seconds))
                     {
                         timeoutSeconds = seconds;
                     }
@@ -475,9 +475,7 @@ namespace DalnoRia
                 {
                     if (string.IsNullOrEmpty(Properties.Settings.Default.SavedPictureFileName))
                     {
-                        // The @ here marks the identifier, not a verbatim string, so the default
-                        // path is used exactly as built.
-                        Properties.Settings.Default.SavedPictureFileName = @CONFIG_DEFAULT_SAVED_FILENAME_IMAGE;
+                        Properties.Settings.Default.SavedPictureFileName = CONFIG_DEFAULT_SAVED_FILENAME_IMAGE;
                     }
                     // CreateDirectory also creates any missing parent folders, so the default
                     // folder under MyPictures or MyVideos is ready before capture starts.
@@ -487,7 +485,7 @@ namespace DalnoRia
                     }
                     if (string.IsNullOrEmpty(Properties.Settings.Default.SavedVideoFileName))
                     {
-                        Properties.Settings.Default.SavedVideoFileName = @CONFIG_DEFAULT_SAVED_FILENAME_VIDEO;
+                        Properties.Settings.Default.SavedVideoFileName = CONFIG_DEFAULT_SAVED_FILENAME_VIDEO;
                     }
                     if (!Directory.Exists(Path.GetDirectoryName(Properties.Settings.Default.SavedVideoFileName)))
                     {
@@ -611,7 +609,7 @@ namespace DalnoRia
                         }
 
                         // Check clipboard status
-                        if (3 == Properties.Settings.Default.OptionCopyClipboard)
+                        if ((int)SeldaVioCAM.UserClipboardOption.CopyAllImages == Properties.Settings.Default.OptionCopyClipboard)
                         {
                             // OptionCopyClipboard is read after the copy-back from Session, so a
                             // value changed during the session applies here. No other value copies
@@ -663,10 +661,10 @@ namespace DalnoRia
             // Every mode path assigns ret, and any exception is turned into ExitCode.Exception.
             log.Info($"Main()");
             ExitCode ret = ExitCode.UnknownError;
-            bool mode1Single = false;
-            bool mode2ShowPosition = false;
-            bool mode3Config = false;
-            bool mode4Help = false;
+            bool modeSingle = false;
+            bool modeShowPosition = false;
+            bool modeConfig = false;
+            bool modeHelp = false;
 
             try
             {
@@ -681,9 +679,9 @@ namespace DalnoRia
                         // Once config, single or position mode is set, any further switch turns
                         // the run into help. A help switch given first does not stop later
                         // switches being read, but help is still checked first below.
-                        if (mode3Config || mode1Single || mode2ShowPosition)
+                        if (modeConfig || modeSingle || modeShowPosition)
                         {
-                            mode4Help = true;
+                            modeHelp = true;
                             break;
                         }
 
@@ -694,23 +692,23 @@ namespace DalnoRia
                             case SWITCH_HELP:
                             case SWITCH_HELP_VAR0:
                                 {
-                                    mode4Help = true;
+                                    modeHelp = true;
                                     break;
                                 }
                             case SWITCH_CONFIG:
                             case SWITCH_CONFIG_VAR0:
                                 {
-                                    mode3Config = true;
+                                    modeConfig = true;
                                     break;
                                 }
                             case SWITCH_SINGLE:
                                 {
-                                    mode1Single = true;
+                                    modeSingle = true;
                                     break;
                                 }
                             case SWITCH_POSITION:
                                 {
-                                    mode2ShowPosition = true;
+                                    modeShowPosition = true;
                                     break;
                                 }
                         }
@@ -718,7 +716,7 @@ namespace DalnoRia
                 }
 
                 // Display useage
-                if (mode4Help)
+                if (modeHelp)
                 {
                     ret = DisplayUsage();
                 }
@@ -733,7 +731,7 @@ namespace DalnoRia
                     // With name=value arguments, config mode ends here: the settings were already
                     // stored above and no UI starts. With only the switch, ret from
                     // SetConfiguration is replaced by the result of LaunchConfiguration.
-                    if (mode3Config)
+                    if (modeConfig)
                     {
                         // With config mode open UI
                         if (args.Length <= 1)
@@ -748,7 +746,7 @@ namespace DalnoRia
                             ret = LaunchConfiguration();
                         }
                     }
-                    else if (mode2ShowPosition)
+                    else if (modeShowPosition)
                     {
                         // Position output requires a registered product. Otherwise the result is
                         // exit code 8 and no GPS connection is opened.
@@ -790,7 +788,7 @@ namespace DalnoRia
                             }
                         }
 
-                        ret = LaunchDalnoRia(mode1Single);
+                        ret = LaunchDalnoRia(modeSingle);
                     }
                 }
             }
@@ -1224,7 +1222,7 @@ namespace DalnoRia
             if (string.IsNullOrEmpty(value))
             {
                 log.Info("default");
-                Properties.Settings.Default.SavedPictureFileName = @CONFIG_DEFAULT_SAVED_FILENAME_IMAGE;
+                Properties.Settings.Default.SavedPictureFileName = CONFIG_DEFAULT_SAVED_FILENAME_IMAGE;
             }
             else
             {
@@ -1235,7 +1233,7 @@ namespace DalnoRia
                     // characters or a stray colon, but does not require the file or folder to
                     // exist. The value is stored as given, so a relative name resolves against the
                     // working directory.
-                    FileInfo fi = new FileInfo(value);
+                    _ = new FileInfo(value);
 
                     // Its ok to use it for saving
                     Properties.Settings.Default.SavedPictureFileName = value;
@@ -1243,7 +1241,7 @@ namespace DalnoRia
                 catch (Exception ex)
                 {
                     log.Info($"Cannot set filename {value}", ex);
-                    Properties.Settings.Default.SavedPictureFileName = @CONFIG_DEFAULT_SAVED_FILENAME_IMAGE;
+                    Properties.Settings.Default.SavedPictureFileName = CONFIG_DEFAULT_SAVED_FILENAME_IMAGE;
                 }
             }
             log.InfoFormat("Updated config value {0} to {1}", CONFIG_SAVED_FILENAME_IMAGE, Properties.Settings.Default.SavedPictureFileName);
@@ -1258,7 +1256,7 @@ namespace DalnoRia
             if (string.IsNullOrEmpty(value))
             {
                 log.Info("default");
-                Properties.Settings.Default.SavedVideoFileName = @CONFIG_DEFAULT_SAVED_FILENAME_VIDEO;
+                Properties.Settings.Default.SavedVideoFileName = CONFIG_DEFAULT_SAVED_FILENAME_VIDEO;
             }
             else
             {
@@ -1267,7 +1265,7 @@ namespace DalnoRia
                 {
                     // Same rule as for the image name: only a malformed path falls back to the
                     // default video file name.
-                    FileInfo fi = new FileInfo(value);
+                    _ = new FileInfo(value);
 
                     // Its ok to use it for saving
                     Properties.Settings.Default.SavedVideoFileName = value;
@@ -1275,7 +1273,7 @@ namespace DalnoRia
                 catch (Exception ex)
                 {
                     log.Info($"Cannot set filename {value}", ex);
-                    Properties.Settings.Default.SavedVideoFileName = @CONFIG_DEFAULT_SAVED_FILENAME_VIDEO;
+                    Properties.Settings.Default.SavedVideoFileName = CONFIG_DEFAULT_SAVED_FILENAME_VIDEO;
                 }
             }
             log.InfoFormat("Updated config value {0} to {1}", CONFIG_SAVED_FILENAME_VIDEO, Properties.Settings.Default.SavedVideoFileName);
@@ -1460,11 +1458,11 @@ namespace DalnoRia
             bool settingWasChanged = false;
             try
             {
-                foreach (string var in args)
+                foreach (string arg in args)
                 {
                     // Only arguments with exactly one '=' are settings. Switches, bare file names
                     // and "a=b=c" are passed over.
-                    string[] configArgs = var.Split(SWITCH_CONFIG_SEP);
+                    string[] configArgs = arg.Split(SWITCH_CONFIG_SEP);
                     if (configArgs.Length == 2)
                     {
                         bool wasChanged = SetConfigurationNameValue(configArgs[0], configArgs[1]);
